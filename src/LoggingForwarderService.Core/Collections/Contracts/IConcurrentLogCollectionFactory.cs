@@ -1,0 +1,7 @@
+namespace Evvovik.LoggingForwarderService.Collections
+{
+    public interface IConcurrentLogCollectionFactory
+    {
+        IConcurrentLogCollection Create(int maxNumberOfLogsPerApiKey);
+    }
+}

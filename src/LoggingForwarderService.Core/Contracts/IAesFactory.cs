@@ -1,0 +1,9 @@
+using System.Security.Cryptography;
+
+namespace Evvovik.LoggingForwarderService
+{
+    public interface IAesFactory
+    {
+        Aes Create();
+    }
+}

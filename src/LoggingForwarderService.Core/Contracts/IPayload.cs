@@ -1,0 +1,13 @@
+using System;
+using System.IO;
+
+namespace Evvovik.LoggingForwarderService
+{
+    public interface IPayload : IDisposable
+    {
+        long Size { get; }
+        string MimeType { get; }
+
+        Stream GetContent();
+    }
+}

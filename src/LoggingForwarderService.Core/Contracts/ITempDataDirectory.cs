@@ -1,0 +1,7 @@
+namespace Evvovik.LoggingForwarderService
+{
+    public interface ITempDataDirectory
+    {
+        string DirPath { get; }
+    }
+}

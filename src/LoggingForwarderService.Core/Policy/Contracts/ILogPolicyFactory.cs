@@ -1,0 +1,7 @@
+namespace Evvovik.LoggingForwarderService.Policy
+{
+    public interface ILogPolicyFactory
+    {
+        ILogPolicy Get(string name);
+    }
+}

@@ -1,0 +1,10 @@
+using System;
+
+namespace Evvovik.LoggingForwarderService.Policy
+{
+    public interface ILogSenderPolicy
+    {
+        TimeSpan RecordError();
+        void Reset();
+    }
+}
