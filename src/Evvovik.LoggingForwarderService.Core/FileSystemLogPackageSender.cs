@@ -2,7 +2,6 @@ using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using Evvovik.IO;
 using Evvovik.Json;
-using Evvovik.Json.Extensions;
 using System;
 using System.Net;
 using System.Threading;

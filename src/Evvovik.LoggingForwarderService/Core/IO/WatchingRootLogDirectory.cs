@@ -98,7 +98,7 @@ namespace Evvovik.LoggingForwarderService.IO
                 Dispose(oldDir);
             }
 
-            CreateWatchingLogDirectory(eventPattern.EventArgs.FullPath);
+            GetOrCreateDirectory(eventPattern.EventArgs.Name);
         }
 
 
@@ -141,7 +141,7 @@ namespace Evvovik.LoggingForwarderService.IO
 
         private void OnDirectoryAdded(EventPattern<FileSystemEventArgs> pattern)
         {
-            CreateWatchingLogDirectory(pattern.EventArgs.FullPath);
+            GetOrCreateDirectory(pattern.EventArgs.Name);
         }
 
 
@@ -189,7 +189,7 @@ namespace Evvovik.LoggingForwarderService.IO
             if (!_isDisposed && _fileSystem.DirectoryExists(args.Directory.DirectoryPath))
             {
                 _logger.LogError(0, args.Exception, "Recreating log directory: {DirectoryPath}", new object[] { args.Directory.DirectoryPath });
-                CreateWatchingLogDirectory(args.Directory.DirectoryPath);
+                GetOrCreateDirectory(args.Directory.DirectoryName);
             }
         }
 

@@ -1,5 +1,6 @@
 using Microsoft.Extensions.Logging;
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 
@@ -23,7 +24,7 @@ namespace Evvovik.LoggingForwarderService.Policy
                 throw new ArgumentNullException(nameof(log));
             }
 
-            var logLevelString = log.Headers["X-LFS-LogLevel"]?.FirstOrDefault();
+            var logLevelString = log.Headers.GetValueOrDefault("X-LFS-LogLevel")?.FirstOrDefault();
 
             if (logLevelString is null)
             {

@@ -1,0 +1,104 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Threading;
+using System.Threading.Tasks;
+using Evvovik.LoggingForwarderService.IO;
+using Evvovik.LoggingForwarderService.Lifecycle;
+using Xunit;
+
+namespace Evvovik.LoggingForwarderService.Tests
+{
+    public class StorageTests
+    {
+        /// <summary>A package sender of the test's own whose first send lasts until the gate opens.</summary>
+        private class GatedPackageSender : ILogPackageSender
+        {
+            public readonly ManualResetEventSlim Gate = new ManualResetEventSlim(false);
+            public int Calls;
+
+            public Task<LogPackageSenderResult> SendAsync(IEncryptedLogPackage package, bool omitProgressTracking, CancellationToken cancellationToken)
+            {
+                Interlocked.Increment(ref Calls);
+                Gate.Wait(cancellationToken);
+                return Task.FromResult(new LogPackageSenderResult(HttpStatusCode.OK));
+            }
+        }
+
+        [Fact]
+        public async Task PackagesNotSentAtTheStop_AreStored_AndSentByTheNextSender()
+        {
+            using (var services = new TestServices())
+            {
+                var content = new byte[3000]; // over the inline size: each stored package has a payload file
+                new Random(2).NextBytes(content);
+                IEncryptedLogPackage NewPackage() => services.Encryption.CreatePackage(services.Rsa, "key1", new List<ILogEntry> { TestServices.Entry(content) });
+                var unsent = new List<Guid>();
+
+                var gated = new GatedPackageSender();
+                var sender = services.CreateSender(gated);
+                sender.Start();
+                sender.Enqueue(NewPackage());
+                TestServices.WaitUntil(() => gated.Calls == 1, "the first package is being sent");
+                for (var i = 0; i < 2; i++)
+                {
+                    var queued = NewPackage();
+                    unsent.Add(queued.PackageId);
+                    sender.Enqueue(queued);
+                }
+
+                var stopping = services.Lifecycle.StopLifecycle();
+                for (var i = 0; i < 2; i++)
+                {
+                    var handedOverWhileStopping = NewPackage();
+                    unsent.Add(handedOverWhileStopping.PackageId);
+                    sender.Enqueue(handedOverWhileStopping);
+                }
+
+                gated.Gate.Set();
+                await Task.WhenAll(stopping).WaitAsync(TimeSpan.FromSeconds(20));
+                sender.Dispose();
+                Assert.Equal(8, Directory.GetFiles(services.StorageDir, "*", SearchOption.AllDirectories).Length);
+
+                var nextSender = services.CreateSender(lifecycle: new LfsLifecycle());
+                nextSender.Start();
+
+                TestServices.WaitUntil(() => services.ReadSentPackages().Count == 4, "the stored packages are sent");
+                Assert.Equal(unsent.OrderBy(id => id), services.ReadSentPackages().Select(p => p.Package.PackageId).OrderBy(id => id));
+                TestServices.WaitUntil(() => Directory.GetFiles(services.StorageDir, "*", SearchOption.AllDirectories).Length == 0, "the stored files are deleted");
+                nextSender.Dispose();
+            }
+        }
+
+        [Fact]
+        public void WatchingRootLogDirectory_FindsFoldersCreatedAfterTheStart_AndFollowsTheirSize()
+        {
+            using (var services = new TestServices())
+            using (var root = new WatchingLogDirectoryFactory(services.Logger, services.FileSystem, services.Threading, "*.json").CreateRoot(Path.Combine(services.DirPath, "root")))
+            {
+                var sizeChanges = new List<long>();
+                using (root.SizeChanged.Subscribe(d => { lock (sizeChanges) sizeChanges.Add(d.Size); }))
+                {
+                    Directory.CreateDirectory(Path.Combine(root.DirectoryPath, "key1"));
+                    TestServices.WaitUntil(() => root.GetDirectories().Any(d => d.DirectoryName == "key1"), "the new folder is watched");
+                    var dir = root.GetDirectories().Single();
+                    Assert.Same(dir, root.GetOrCreateDirectory("key1"));
+
+                    File.WriteAllBytes(Path.Combine(dir.DirectoryPath, "a.json"), new byte[100]);
+                    File.WriteAllBytes(Path.Combine(dir.DirectoryPath, "b.bin"), new byte[50]);
+                    TestServices.WaitUntil(() => dir.Size == 100, "the size follows the file");
+                    Assert.Equal("a.json", dir.GetFiles().Single().Name);
+
+                    Assert.True(dir.DeleteFile("a.json").WaitOne(TimeSpan.FromSeconds(20)));
+                    Assert.Equal(0, dir.Size);
+                    lock (sizeChanges)
+                    {
+                        Assert.Contains(100, sizeChanges);
+                    }
+                }
+            }
+        }
+    }
+}
