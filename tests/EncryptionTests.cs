@@ -5,7 +5,6 @@ using System.Linq;
 using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
-using Newtonsoft.Json;
 using Xunit;
 
 namespace Evvovik.LoggingForwarderService.Tests
@@ -98,18 +97,13 @@ namespace Evvovik.LoggingForwarderService.Tests
                 Assert.Equal(2, files.Count);
                 Assert.Contains("package.json", files);
 
-                var settings = new JsonSerializerSettings();
-                settings.Converters.Add(new PayloadConverter(services.FileSystem, services.Clock, dir, 1024));
-                using (var stream = services.FileSystem.Open(Path.Combine(dir, "package.json"), FileMode.Open, FileAccess.Read, FileShare.Read))
+                var read = services.ReadPackage(dir);
+                Assert.Equal(package.PackageId, read.PackageId);
+                Assert.Equal("key1", read.ClientId);
+                Assert.IsType<FileSystemPayload>(read.Logs);
+                using (var logs = services.Encryption.DeserializeLogs(services.Rsa, read.EncryptionKey, read.EncryptionIV, read.Logs))
                 {
-                    var read = services.Json.Deserialize<EncryptedLogPackage>(stream, settings);
-                    Assert.Equal(package.PackageId, read.PackageId);
-                    Assert.Equal("key1", read.ClientId);
-                    Assert.IsType<FileSystemPayload>(read.Logs);
-                    using (var logs = services.Encryption.DeserializeLogs(services.Rsa, read.EncryptionKey, read.EncryptionIV, read.Logs))
-                    {
-                        AssertEntries(logs);
-                    }
+                    AssertEntries(logs);
                 }
             }
         }

@@ -110,16 +110,22 @@ namespace Evvovik.LoggingForwarderService.Tests
             var result = new List<(EncryptedLogPackage, List<string>)>();
             foreach (var dir in Directory.Exists(SentDir) ? Directory.GetDirectories(SentDir) : new string[0])
             {
-                var settings = new JsonSerializerSettings();
-                settings.Converters.Add(new PayloadConverter(FileSystem, Clock, dir, 1024));
-                using (var stream = FileSystem.Open(Path.Combine(dir, "package.json"), FileMode.Open, FileAccess.Read, FileShare.Read))
-                {
-                    var package = Json.Deserialize<EncryptedLogPackage>(stream, settings);
-                    result.Add((package, Decrypt(package)));
-                }
+                var package = ReadPackage(dir);
+                result.Add((package, Decrypt(package)));
             }
 
             return result;
+        }
+
+        /// <summary>Reads the package.json that FileSystemLogPackageSender wrote into the folder.</summary>
+        public EncryptedLogPackage ReadPackage(string dir)
+        {
+            var settings = new JsonSerializerSettings();
+            settings.Converters.Add(new PayloadConverter(FileSystem, Clock, dir, 1024));
+            using (var stream = FileSystem.Open(Path.Combine(dir, "package.json"), FileMode.Open, FileAccess.Read, FileShare.Read))
+            {
+                return Json.Deserialize<EncryptedLogPackage>(stream, settings);
+            }
         }
 
         public static void WaitUntil(Func<bool> condition, string what)
