@@ -15,7 +15,7 @@ namespace Evvovik.LoggingForwarderService.Tests
     public class ManagerTests
     {
         /// <summary>A package sender of the test's own: answers each call with the next status code, then with OK.</summary>
-        private class ScriptedPackageSender : ILogPackageSender
+        internal class ScriptedPackageSender : ILogPackageSender
         {
             private readonly Queue<HttpStatusCode> _answers;
             public readonly List<(Guid PackageId, DateTime At)> Calls = new List<(Guid, DateTime)>();

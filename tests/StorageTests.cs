@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
 using Evvovik.LoggingForwarderService.IO;
@@ -67,6 +68,35 @@ namespace Evvovik.LoggingForwarderService.Tests
 
                 TestServices.WaitUntil(() => services.ReadSentPackages().Count == 4, "the stored packages are sent");
                 Assert.Equal(unsent.OrderBy(id => id), services.ReadSentPackages().Select(p => p.Package.PackageId).OrderBy(id => id));
+                TestServices.WaitUntil(() => Directory.GetFiles(services.StorageDir, "*", SearchOption.AllDirectories).Length == 0, "the stored files are deleted");
+                nextSender.Dispose();
+            }
+        }
+
+        [Fact]
+        public void AStoredPackageThatFailsAgain_KeepsItsPayloadFile_UntilItIsSent()
+        {
+            using (var services = new TestServices())
+            {
+                var storage = services.CreateStorage();
+                var text = Convert.ToBase64String(RandomNumberGenerator.GetBytes(3000)); // encrypts to a payload over the inline size
+                using (var stored = services.CreatePackage("key1", text))
+                {
+                    storage.Persist("key1", stored);
+                }
+
+                var failing = new ManagerTests.ScriptedPackageSender(HttpStatusCode.InternalServerError);
+                var sender = services.CreateSender(failing);
+                sender.Start();
+                TestServices.WaitUntil(() => failing.Calls.Count == 1, "the stored package fails again");
+                sender.Enqueue(services.CreatePackage("key1", "during back-off"));
+                TestServices.WaitUntil(() => storage.GetPackages().Count() == 2, "the sender is done with the failed package");
+                sender.Dispose();
+
+                var nextSender = services.CreateSender();
+                nextSender.Start();
+                TestServices.WaitUntil(() => services.ReadSentPackages().Count == 2, "both stored packages are sent");
+                Assert.Contains(services.ReadSentPackages(), p => p.Texts.SequenceEqual(new[] { text }));
                 TestServices.WaitUntil(() => Directory.GetFiles(services.StorageDir, "*", SearchOption.AllDirectories).Length == 0, "the stored files are deleted");
                 nextSender.Dispose();
             }

@@ -67,13 +67,10 @@ namespace Evvovik.LoggingForwarderService
       {
         foreach (var file in directory.GetFiles())
         {
-          EncryptedLogPackage package;
+          var package = ReadPackage(directory, file.Name);
 
-          using (var stream = _fileSystem.Open(Path.Combine(directory.DirectoryPath, file.Name), FileMode.Open, FileAccess.Read, FileShare.Read))
-          {
-            package = _jsonUtility.Deserialize<EncryptedLogPackage>(stream, CreateSettings(directory.DirectoryPath));
-          }
-
+          // The sender disposes a package after each try: the stored payload file stays until DeleteFile.
+          package.Logs = new StoredPayload(package.Logs);
           yield return new LoadedPackage(Path.Combine(directory.DirectoryName, file.Name), package);
         }
       }
@@ -106,7 +103,18 @@ namespace Evvovik.LoggingForwarderService
         throw new ArgumentNullException(nameof(relativeFilePath));
       }
 
-      _rootDirectory.GetOrCreateDirectory(Path.GetDirectoryName(relativeFilePath)).DeleteFile(Path.GetFileName(relativeFilePath));
+      var directory = _rootDirectory.GetOrCreateDirectory(Path.GetDirectoryName(relativeFilePath));
+      var fileName = Path.GetFileName(relativeFilePath);
+      ReadPackage(directory, fileName).Dispose(); // deletes its payload file
+      directory.DeleteFile(fileName);
+    }
+
+    private EncryptedLogPackage ReadPackage(IWatchingLogDirectory directory, string fileName)
+    {
+      using (var stream = _fileSystem.Open(Path.Combine(directory.DirectoryPath, fileName), FileMode.Open, FileAccess.Read, FileShare.Read))
+      {
+        return _jsonUtility.Deserialize<EncryptedLogPackage>(stream, CreateSettings(directory.DirectoryPath));
+      }
     }
 
     private JsonSerializerSettings CreateSettings(string dirPath)
@@ -114,6 +122,32 @@ namespace Evvovik.LoggingForwarderService
       var settings = new JsonSerializerSettings();
       settings.Converters.Add(new PayloadConverter(_fileSystem, _dateTimeProvider, dirPath, 1024));
       return settings;
+    }
+
+    /// <summary>
+    /// A stored payload: read from its file, which disposing leaves in place.
+    /// </summary>
+    private class StoredPayload : IPayload
+    {
+      private readonly IPayload _payload;
+
+      public StoredPayload(IPayload payload)
+      {
+        _payload = payload;
+      }
+
+      public long Size => _payload.Size;
+
+      public string MimeType => _payload.MimeType;
+
+      public Stream GetContent()
+      {
+        return _payload.GetContent();
+      }
+
+      public void Dispose()
+      {
+      }
     }
   }
 }
