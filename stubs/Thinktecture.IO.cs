@@ -70,23 +70,8 @@ namespace Thinktecture.IO
 
         public string Name => _info.Name;
 
-        public long Length
-        {
-            get
-            {
-                _info.Refresh();
-                return _info.Exists ? _info.Length : 0;
-            }
-        }
-
-        public bool Exists
-        {
-            get
-            {
-                _info.Refresh();
-                return _info.Exists;
-            }
-        }
+        public long Length => _info.Length;
+        public bool Exists => _info.Exists;
 
         public FileInfoAdapter(FileInfo info)
         {
