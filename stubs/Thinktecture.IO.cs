@@ -85,15 +85,7 @@ namespace Thinktecture.IO
 
         public string Name => _info.Name;
         public string FullName => _info.FullName;
-
-        public bool Exists
-        {
-            get
-            {
-                _info.Refresh();
-                return _info.Exists;
-            }
-        }
+        public bool Exists => _info.Exists;
 
         public DirectoryInfoAdapter(DirectoryInfo info)
         {
