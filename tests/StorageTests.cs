@@ -28,6 +28,26 @@ namespace Evvovik.LoggingForwarderService.Tests
             }
         }
 
+        /// <summary>A directory factory of the test's own: asked for its first folder, it makes another and waits.</summary>
+        private class FolderMakingFactory : IWatchingLogDirectoryFactory
+        {
+            public WatchingLogDirectoryFactory Inner;
+            public string NewFolder;
+
+            public IWatchingLogDirectory Create(string dirPath)
+            {
+                if (Interlocked.Exchange(ref NewFolder, null) is string newFolder)
+                {
+                    Directory.CreateDirectory(newFolder);
+                    Thread.Sleep(1000);
+                }
+
+                return Inner.Create(dirPath);
+            }
+
+            public IWatchingRootLogDirectory CreateRoot(string dirPath) => throw new NotSupportedException();
+        }
+
         [Fact]
         public async Task PackagesNotSentAtTheStop_AreStored_AndSentByTheNextSender()
         {
@@ -127,6 +147,23 @@ namespace Evvovik.LoggingForwarderService.Tests
                     {
                         Assert.Contains(100, sizeChanges);
                     }
+
+                    File.WriteAllBytes(Path.Combine(dir.DirectoryPath, "c.tmp"), new byte[30]);
+                    File.Move(Path.Combine(dir.DirectoryPath, "c.tmp"), Path.Combine(dir.DirectoryPath, "c.json"));
+                    TestServices.WaitUntil(() => { lock (sizeChanges) return sizeChanges.Contains(30); }, "a file renamed into the pattern changes the size");
+                    File.Move(Path.Combine(dir.DirectoryPath, "c.json"), Path.Combine(dir.DirectoryPath, "c.json.1"));
+                    TestServices.WaitUntil(() => dir.Size == 0, "a file renamed out of the pattern leaves the size");
+                }
+            }
+
+            using (var services = new TestServices())
+            {
+                var rootPath = Path.Combine(services.DirPath, "root");
+                Directory.CreateDirectory(Path.Combine(rootPath, "key1"));
+                var factory = new FolderMakingFactory { Inner = new WatchingLogDirectoryFactory(services.Logger, services.FileSystem, services.Threading, "*.json"), NewFolder = Path.Combine(rootPath, "key2") };
+                using (var root = new WatchingRootLogDirectory(services.Logger, factory, services.FileSystem, rootPath))
+                {
+                    TestServices.WaitUntil(() => root.GetDirectories().Count == 2, "a folder made while the root starts is watched");
                 }
             }
         }

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.IO.Enumeration;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using Microsoft.Extensions.Logging;
@@ -149,8 +150,11 @@ namespace Evvovik.LoggingForwarderService.IO
         {
             _watcherEventQueue.Add(() =>
             {
-                AddOrUpdateFile(pattern.EventArgs.Name, pattern.EventArgs.FullPath);
-                RemoveFile(pattern.EventArgs.OldName);
+                var sizeChanged = FileSystemName.MatchesSimpleExpression(_fileSearchPattern, pattern.EventArgs.Name) && AddOrUpdateFile(pattern.EventArgs.Name, pattern.EventArgs.FullPath);
+                if (RemoveFile(pattern.EventArgs.OldName) || sizeChanged)
+                {
+                    RaiseSizeChanged();
+                }
             });
         }
 

@@ -48,6 +48,7 @@ namespace Evvovik.LoggingForwarderService.IO
             _errorsSubject = new Subject<WatchingRootLogDirectoryError>();
             _sizeChangedSubject = new Subject<IWatchingLogDirectory>();
 
+            _dirsByName = new ConcurrentDictionary<string, IWatchingLogDirectory>();
             CreateWatcher(directoryPath);
             _dirsByName = FindDirectories(directoryPath);
         }
@@ -147,11 +148,10 @@ namespace Evvovik.LoggingForwarderService.IO
 
         private ConcurrentDictionary<string, IWatchingLogDirectory> FindDirectories(string directoryPath)
         {
-            var dirs = new ConcurrentDictionary<string, IWatchingLogDirectory>();
+            var dirs = _dirsByName;
             foreach (var dir in _fileSystem.GetDirectories(directoryPath))
             {
-                var watchingLogDirectory = CreateWatchingLogDirectory(dir);
-                dirs.TryAdd(watchingLogDirectory.DirectoryName, watchingLogDirectory);
+                dirs.GetOrAdd(System.IO.Path.GetFileName(dir), name => CreateWatchingLogDirectory(dir));
             }
 
             return dirs;
