@@ -28,6 +28,22 @@ namespace Evvovik.LoggingForwarderService.Tests
             }
         }
 
+        /// <summary>A storage of the test's own whose Persist takes a while.</summary>
+        private class SlowStorage : IPackageStorage
+        {
+            public PackageStorage Inner;
+
+            public IEnumerable<LoadedPackage> GetPackages() => Inner.GetPackages();
+
+            public string Persist(string apiKey, IEncryptedLogPackage package)
+            {
+                Thread.Sleep(500);
+                return Inner.Persist(apiKey, package);
+            }
+
+            public void DeleteFile(string relativeFilePath) => Inner.DeleteFile(relativeFilePath);
+        }
+
         /// <summary>A directory factory of the test's own: asked for its first folder, it makes another and waits.</summary>
         private class FolderMakingFactory : IWatchingLogDirectoryFactory
         {
@@ -90,6 +106,24 @@ namespace Evvovik.LoggingForwarderService.Tests
                 Assert.Equal(unsent.OrderBy(id => id), services.ReadSentPackages().Select(p => p.Package.PackageId).OrderBy(id => id));
                 TestServices.WaitUntil(() => Directory.GetFiles(services.StorageDir, "*", SearchOption.AllDirectories).Length == 0, "the stored files are deleted");
                 nextSender.Dispose();
+            }
+        }
+
+        [Fact]
+        public void APackageInFlightAtDispose_IsStoredOnce()
+        {
+            using (var services = new TestServices())
+            {
+                var gated = new GatedPackageSender();
+                var sender = services.CreateSender(gated, storage: new SlowStorage { Inner = services.CreateStorage() });
+                sender.Start();
+                sender.Enqueue(services.CreatePackage("key1", "in flight"));
+                TestServices.WaitUntil(() => gated.Calls == 1, "the package is being sent");
+                sender.Dispose();
+                Thread.Sleep(1000); // the sending thread ends its try
+
+                var stored = services.CreateStorage().GetPackages().Single();
+                Assert.Equal(new[] { "in flight" }, services.Decrypt(stored.LogPackage));
             }
         }
 

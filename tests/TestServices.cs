@@ -54,9 +54,9 @@ namespace Evvovik.LoggingForwarderService.Tests
             return new FileSystemLogPackageSender(Logger, FileSystem, Json, Clock, Config);
         }
 
-        public LogSender CreateSender(ILogPackageSender packageSender = null, ILogSenderPolicy policy = null, LfsLifecycle lifecycle = null)
+        public LogSender CreateSender(ILogPackageSender packageSender = null, ILogSenderPolicy policy = null, LfsLifecycle lifecycle = null, IPackageStorage storage = null)
         {
-            return new LogSender(Logger, packageSender ?? CreateFileSystemSender(), CreateStorage(), Threading, PeriodicTasks,
+            return new LogSender(Logger, packageSender ?? CreateFileSystemSender(), storage ?? CreateStorage(), Threading, PeriodicTasks,
                 policy ?? new BackOffLogSenderPolicy(TimeSpan.FromHours(1), TimeSpan.FromHours(1)), Clock, lifecycle ?? Lifecycle);
         }
 

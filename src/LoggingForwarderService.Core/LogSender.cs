@@ -21,6 +21,8 @@ namespace Evvovik.LoggingForwarderService
 
 			public bool IsPersisted => !string.IsNullOrWhiteSpace(RelativeFilePath);
 
+			public bool IsDisposed { get; private set; }
+
 			public LogPackageContext(IEncryptedLogPackage package, string relativeFilePath = null)
 			{
 				Package = package;
@@ -29,7 +31,14 @@ namespace Evvovik.LoggingForwarderService
 
 			public void Dispose()
 			{
-				Package.Dispose();
+				lock (this)
+				{
+					if (!IsDisposed)
+					{
+						IsDisposed = true;
+						Package.Dispose();
+					}
+				}
 			}
 		}
 
@@ -368,17 +377,20 @@ namespace Evvovik.LoggingForwarderService
 			{
 				throw new ArgumentNullException(nameof(ctx));
 			}
-			if (ctx.IsPersisted || ctx == _dummyContext)
+			lock (ctx)
 			{
-				return;
-			}
-			try
-			{
-				ctx.RelativeFilePath = _storage.Persist(ctx.Package.ClientId, ctx.Package);
-			}
-			catch (Exception exception)
-			{
-				_logger.LogError(0, exception, "Error during storage of logs.");
+				if (ctx.IsPersisted || ctx == _dummyContext || ctx.IsDisposed)
+				{
+					return;
+				}
+				try
+				{
+					ctx.RelativeFilePath = _storage.Persist(ctx.Package.ClientId, ctx.Package);
+				}
+				catch (Exception exception)
+				{
+					_logger.LogError(0, exception, "Error during storage of logs.");
+				}
 			}
 		}
 
