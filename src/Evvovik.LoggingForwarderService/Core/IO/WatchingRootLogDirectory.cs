@@ -151,7 +151,7 @@ namespace Evvovik.LoggingForwarderService.IO
             var dirs = _dirsByName;
             foreach (var dir in _fileSystem.GetDirectories(directoryPath))
             {
-                dirs.GetOrAdd(System.IO.Path.GetFileName(dir), name => CreateWatchingLogDirectory(dir));
+                GetOrCreateDirectory(System.IO.Path.GetFileName(dir));
             }
 
             return dirs;
