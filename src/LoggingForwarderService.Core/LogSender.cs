@@ -216,18 +216,18 @@ namespace Evvovik.LoggingForwarderService
 		{
 			try
 			{
-				if (IsSendingStopped() || _packages.Count >= 3)
+				if (IsSendingStopped() || _packages.Count >= _NUMBER_OF_PACKAGES_WHEN_LOADING_FROM_STORAGE)
 				{
 					return;
 				}
 				int num = 0;
-				foreach (LoadedPackage item in _storage.GetPackages().Take(3))
+				foreach (LoadedPackage item in _storage.GetPackages().Take(_NUMBER_OF_PACKAGES_WHEN_LOADING_FROM_STORAGE))
 				{
 					if (!_packages.Any((LogPackageContext ctx) => StringComparer.OrdinalIgnoreCase.Equals(ctx.RelativeFilePath, item.RelativeFilePath)))
 					{
 						_packages.Add(new LogPackageContext(item.LogPackage, item.RelativeFilePath));
 						num++;
-						if (IsSendingStopped() || _packages.Count >= 3)
+						if (IsSendingStopped() || _packages.Count >= _NUMBER_OF_PACKAGES_WHEN_LOADING_FROM_STORAGE)
 						{
 							break;
 						}
