@@ -220,22 +220,22 @@ namespace Evvovik.LoggingForwarderService
 				{
 					return;
 				}
-				int num = 0;
+				int loadedCount = 0;
 				foreach (LoadedPackage item in _storage.GetPackages().Take(_NUMBER_OF_PACKAGES_WHEN_LOADING_FROM_STORAGE))
 				{
 					if (!_packages.Any((LogPackageContext ctx) => StringComparer.OrdinalIgnoreCase.Equals(ctx.RelativeFilePath, item.RelativeFilePath)))
 					{
 						_packages.Add(new LogPackageContext(item.LogPackage, item.RelativeFilePath));
-						num++;
+						loadedCount++;
 						if (IsSendingStopped() || _packages.Count >= _NUMBER_OF_PACKAGES_WHEN_LOADING_FROM_STORAGE)
 						{
 							break;
 						}
 					}
 				}
-				if (num > 0)
+				if (loadedCount > 0)
 				{
-					_logger.LogInformation("{Count} package(s) loaded from storage.", num);
+					_logger.LogInformation("{Count} package(s) loaded from storage.", loadedCount);
 				}
 			}
 			catch (Exception ex)
@@ -248,11 +248,11 @@ namespace Evvovik.LoggingForwarderService
 		{
 			_threadingUtility.StartTask(delegate
 			{
-				foreach (LogPackageContext packages in _packages.GetConsumingEnumerable(token))
+				foreach (LogPackageContext ctx in _packages.GetConsumingEnumerable(token))
 				{
-					if (packages != _dummyContext)
+					if (ctx != _dummyContext)
 					{
-						SendPackage(packages, token);
+						SendPackage(ctx, token);
 						if (token.IsCancellationRequested)
 						{
 							break;
@@ -274,8 +274,8 @@ namespace Evvovik.LoggingForwarderService
 			_currentlyUploadingPackageContext = ctx;
 			try
 			{
-				bool flag = IsSendingStopped();
-				httpStatusCode = (flag ? HttpStatusCode.SeeOther : Send(ctx, omitProgressTracking: false, token));
+				bool sendingStopped = IsSendingStopped();
+				httpStatusCode = (sendingStopped ? HttpStatusCode.SeeOther : Send(ctx, omitProgressTracking: false, token));
 				if (token.IsCancellationRequested)
 				{
 					switch (httpStatusCode)
@@ -308,11 +308,11 @@ namespace Evvovik.LoggingForwarderService
 				{
 					_storage.DeleteFile(ctx.RelativeFilePath);
 				}
-				if (!flag)
+				if (!sendingStopped)
 				{
-					TimeSpan timeSpan = _policy.RecordError();
-					_sendingStoppedUntil = _dateTimeProvider.GetCurrentUtc() + timeSpan;
-					_logger.LogInformation("Sending logs has been stopped for {WaitTime}, continue at {ContinueAt}", timeSpan, _sendingStoppedUntil);
+					TimeSpan waitTime = _policy.RecordError();
+					_sendingStoppedUntil = _dateTimeProvider.GetCurrentUtc() + waitTime;
+					_logger.LogInformation("Sending logs has been stopped for {WaitTime}, continue at {ContinueAt}", waitTime, _sendingStoppedUntil);
 				}
 			}
 			catch
@@ -345,19 +345,9 @@ namespace Evvovik.LoggingForwarderService
 			try
 			{
 				LogPackageSenderResult logPackageSenderResult = _packageSender.SendAsync(ctx.Package, omitProgressTracking, token).Result;
-				HttpStatusCode httpStatusCode;
-				if (logPackageSenderResult.StatusCode == HttpStatusCode.Created)
-				{
-					httpStatusCode = HttpStatusCode.OK;
-				}
-				else
-				{
-					HttpStatusCode statusCode = logPackageSenderResult.StatusCode;
-					httpStatusCode = statusCode;
-				}
-				HttpStatusCode statusCode2 = httpStatusCode;
-				_logger.LogInformation("Sending of log package {id} " + ((statusCode2 == HttpStatusCode.OK) ? "has been successful" : "failed.") + " Status code: {StatusCode}. Exception: {Exception}", ctx.Package.PackageId, logPackageSenderResult.StatusCode, logPackageSenderResult.Exception);
-				return statusCode2;
+				HttpStatusCode statusCode = logPackageSenderResult.StatusCode == HttpStatusCode.Created ? HttpStatusCode.OK : logPackageSenderResult.StatusCode;
+				_logger.LogInformation("Sending of log package {id} " + ((statusCode == HttpStatusCode.OK) ? "has been successful" : "failed.") + " Status code: {StatusCode}. Exception: {Exception}", ctx.Package.PackageId, logPackageSenderResult.StatusCode, logPackageSenderResult.Exception);
+				return statusCode;
 			}
 			catch (OperationCanceledException exception)
 			{
