@@ -117,16 +117,16 @@ public class LogsEncryption : ILogsEncryption
 	/// </summary>
 	public LogsCollection DeserializeLogs(RSA privateKey, byte[] encryptionKey, byte[] encryptionIV, IPayload logs)
 	{
-		byte[] privatePart = privateKey.Decrypt(encryptionKey, RSAEncryptionPadding.Pkcs1);
-		byte[] privatePart2 = privateKey.Decrypt(encryptionIV, RSAEncryptionPadding.Pkcs1);
+		byte[] key = privateKey.Decrypt(encryptionKey, RSAEncryptionPadding.Pkcs1);
+		byte[] iv = privateKey.Decrypt(encryptionIV, RSAEncryptionPadding.Pkcs1);
 		using (Aes aes = _aesFactory.Create())
 		{
 			using (Stream stream = logs.GetContent())
 			{
-				using (CryptoStream cryptoStream = new CryptoStream(stream, aes.CreateDecryptor(privatePart, privatePart2), CryptoStreamMode.Read))
+				using (CryptoStream cryptoStream = new CryptoStream(stream, aes.CreateDecryptor(key, iv), CryptoStreamMode.Read))
 				{
-					string text = _dateTimeProvider.GetLocalTime().ToString("yyyyMMdd_hhmmss") + "_" + Guid.NewGuid().ToString("N");
-					string relativeDirectoryPath = Path.Combine(_packageDir, text);
+					string dirName = _dateTimeProvider.GetLocalTime().ToString("yyyyMMdd_hhmmss") + "_" + Guid.NewGuid().ToString("N");
+					string relativeDirectoryPath = Path.Combine(_packageDir, dirName);
 					_fileSystem.CreateDirectory(relativeDirectoryPath);
 					_zipUtility.ExtractToDirectory(cryptoStream, relativeDirectoryPath);
 					JsonSerializerSettings settings = new JsonSerializerSettings
@@ -136,12 +136,12 @@ public class LogsEncryption : ILogsEncryption
 							new PayloadConverter(_fileSystem, _dateTimeProvider, relativeDirectoryPath, 1024)
 						}
 					};
-					string path = Path.Combine(relativeDirectoryPath, "logs.json");
-					using (IStream stream2 = _fileSystem.Open(path, FileMode.Open, FileAccess.Read, FileShare.Read))
+					string path = Path.Combine(relativeDirectoryPath, _LOGS_FILE_NAME);
+					using (IStream logsStream = _fileSystem.Open(path, FileMode.Open, FileAccess.Read, FileShare.Read))
 					{
-						List<ILogEntry> list = _jsonUtility.Deserialize<List<LogEntry>>(stream2, settings).Cast<ILogEntry>().ToList();
+						List<ILogEntry> entries = _jsonUtility.Deserialize<List<LogEntry>>(logsStream, settings).Cast<ILogEntry>().ToList();
 						_fileSystem.DeleteFile(path);
-						return new LogsCollection(list, _fileSystem, relativeDirectoryPath);
+						return new LogsCollection(entries, _fileSystem, relativeDirectoryPath);
 					}
 				}
 			}
@@ -163,21 +163,21 @@ public class LogsEncryption : ILogsEncryption
 		{
 			throw new ArgumentNullException(nameof(logs));
 		}
-		string arg = _dateTimeProvider.GetLocalTime().ToString("yyyyMMdd_hhmmss") + "_" + Guid.NewGuid().ToString("N");
-		string text = Path.Combine(_packageDir, $"{arg}");
-		string sourceDirectoryName = Path.Combine(_packageDir, $"{arg}.zip");
-		string filePath = Path.Combine(_packageDir, $"{arg}.bin");
-		_fileSystem.CreateDirectory(text);
-		ConvertToJson(text, logs);
-		_zipUtility.CreateFromDirectory(text, sourceDirectoryName, CompressionLevel.Optimal, includeBaseDirectory: false);
+		string packageName = _dateTimeProvider.GetLocalTime().ToString("yyyyMMdd_hhmmss") + "_" + Guid.NewGuid().ToString("N");
+		string dirPath = Path.Combine(_packageDir, packageName);
+		string zipFilePath = Path.Combine(_packageDir, $"{packageName}.zip");
+		string filePath = Path.Combine(_packageDir, $"{packageName}.bin");
+		_fileSystem.CreateDirectory(dirPath);
+		ConvertToJson(dirPath, logs);
+		_zipUtility.CreateFromDirectory(dirPath, zipFilePath, CompressionLevel.Optimal, includeBaseDirectory: false);
 		FileSystemPayload result;
-		using (IStream inputStream = _fileSystem.Open(sourceDirectoryName, FileMode.Open, FileAccess.Read, FileShare.Read))
+		using (IStream inputStream = _fileSystem.Open(zipFilePath, FileMode.Open, FileAccess.Read, FileShare.Read))
 		{
 			long fileLen = EncryptFile(filePath, inputStream, aes);
 			result = new FileSystemPayload(_fileSystem, "application/octet-stream", filePath, fileLen);
 		}
-		_fileSystem.DeleteDirectory(text);
-		_fileSystem.DeleteFile(sourceDirectoryName);
+		_fileSystem.DeleteDirectory(dirPath);
+		_fileSystem.DeleteFile(zipFilePath);
 		return result;
 	}
 
@@ -191,7 +191,7 @@ public class LogsEncryption : ILogsEncryption
 		{
 			throw new ArgumentNullException(nameof(logs));
 		}
-		string path = Path.Combine(folderPath, "logs.json");
+		string path = Path.Combine(folderPath, _LOGS_FILE_NAME);
 		using (IStream stream = _fileSystem.Open(path, FileMode.CreateNew, FileAccess.Write, FileShare.None))
 		{
 			JsonSerializerSettings settings = new JsonSerializerSettings
