@@ -60,7 +60,7 @@ namespace Evvovik.LoggingForwarderService
     {
       if (_isDisposed)
       {
-        throw new ObjectDisposedException(nameof(BytesPayload));
+        throw new ObjectDisposedException(nameof(FileSystemPayload));
       }
 
 
