@@ -50,7 +50,7 @@ namespace Evvovik.LoggingForwarderService.IO
 
             _dirsByName = new ConcurrentDictionary<string, IWatchingLogDirectory>();
             CreateWatcher(directoryPath);
-            _dirsByName = FindDirectories(directoryPath);
+            FindDirectories(directoryPath);
         }
 
 
@@ -146,15 +146,12 @@ namespace Evvovik.LoggingForwarderService.IO
         }
 
 
-        private ConcurrentDictionary<string, IWatchingLogDirectory> FindDirectories(string directoryPath)
+        private void FindDirectories(string directoryPath)
         {
-            var dirs = _dirsByName;
             foreach (var dir in _fileSystem.GetDirectories(directoryPath))
             {
                 GetOrCreateDirectory(System.IO.Path.GetFileName(dir));
             }
-
-            return dirs;
         }
 
 
