@@ -140,7 +140,7 @@ namespace Evvovik.LoggingForwarderService.IO
             _watcherEventQueue.Add(() =>
             {
                 var exception = pattern.EventArgs.GetException();
-                _logger.LogError(0, exception, "Log directory watcher raised an error. Path: {DirectoryPath}", new object[] { this.DirectoryPath });
+                _logger.LogError(0, exception, "Log directory watcher raised an error. Path: {DirectoryPath}", this.DirectoryPath);
                 _errorsSubject.OnNext(new WatchingLogDirectoryError(this, exception));
             });
         }

@@ -185,7 +185,7 @@ namespace Evvovik.LoggingForwarderService.IO
 
             if (!_isDisposed && _fileSystem.DirectoryExists(args.Directory.DirectoryPath))
             {
-                _logger.LogError(0, args.Exception, "Recreating log directory: {DirectoryPath}", new object[] { args.Directory.DirectoryPath });
+                _logger.LogError(0, args.Exception, "Recreating log directory: {DirectoryPath}", args.Directory.DirectoryPath);
                 GetOrCreateDirectory(args.Directory.DirectoryName);
             }
         }

@@ -20,7 +20,7 @@ namespace Evvovik.LoggingForwarderService.Lifecycle
 
         public Task[] StopLifecycle()
         {
-            if (_cts.IsCancellationRequested == true)
+            if (_cts.IsCancellationRequested)
             {
                 throw new InvalidOperationException("Life cycle is stopped already.");
             }
