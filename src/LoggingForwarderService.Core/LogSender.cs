@@ -44,7 +44,7 @@ namespace Evvovik.LoggingForwarderService
 
 		private const int _NUMBER_OF_PACKAGES_WHEN_LOADING_FROM_STORAGE = 3;
 
-		private readonly Microsoft.Extensions.Logging.ILogger _logger;
+		private readonly ILogger _logger;
 
 		private readonly ILogPackageSender _packageSender;
 
@@ -74,7 +74,7 @@ namespace Evvovik.LoggingForwarderService
 
 		public bool IsEnabled { get; private set; }
 
-		public LogSender(Microsoft.Extensions.Logging.ILogger logger, ILogPackageSender packageSender, IPackageStorage storage, IThreadingUtility threadingUtility, IPeriodicTaskFactory periodicTaskFactory, ILogSenderPolicy policy, IDateTimeProvider dateTimeProvider, ILfsLifecycle lifecycle)
+		public LogSender(ILogger logger, ILogPackageSender packageSender, IPackageStorage storage, IThreadingUtility threadingUtility, IPeriodicTaskFactory periodicTaskFactory, ILogSenderPolicy policy, IDateTimeProvider dateTimeProvider, ILfsLifecycle lifecycle)
 		{
 			if (logger == null)
 			{
@@ -117,7 +117,7 @@ namespace Evvovik.LoggingForwarderService
 			_lifecycle = lifecycle;
 			_packages = new BlockingCollection<LogPackageContext>();
 			_dummyContext = new LogPackageContext(new EncryptedLogPackage(), string.Empty);
-			_dummyCtxTask = periodicTaskFactory.Create(TimeSpan.FromSeconds(5000.0), delegate
+			_dummyCtxTask = periodicTaskFactory.Create(TimeSpan.FromSeconds(5000), delegate
 			{
 				if (_packages.Count == 0 && !_lifecycle.CancellationToken.IsCancellationRequested)
 				{
@@ -137,7 +137,7 @@ namespace Evvovik.LoggingForwarderService
 			{
 				while (_packages.Count != 0 || _currentlyUploadingPackageContext != null)
 				{
-					await _threadingUtility.Delay(TimeSpan.FromSeconds(1.0), _cancellationTokenSource?.Token ?? CancellationToken.None).ConfigureAwait(continueOnCapturedContext: false);
+					await _threadingUtility.Delay(TimeSpan.FromSeconds(1), _cancellationTokenSource?.Token ?? CancellationToken.None).ConfigureAwait(false);
 					if (_cancellationTokenSource?.Token.IsCancellationRequested == true)
 					{
 						break;
@@ -150,7 +150,7 @@ namespace Evvovik.LoggingForwarderService
 		{
 			if (_isDisposed)
 			{
-				throw new ObjectDisposedException("LogSender");
+				throw new ObjectDisposedException(nameof(LogSender));
 			}
 			if (!IsEnabled)
 			{
@@ -166,7 +166,7 @@ namespace Evvovik.LoggingForwarderService
 		{
 			if (_isDisposed)
 			{
-				throw new ObjectDisposedException("LogSender");
+				throw new ObjectDisposedException(nameof(LogSender));
 			}
 			if (IsEnabled)
 			{
@@ -181,7 +181,7 @@ namespace Evvovik.LoggingForwarderService
 		{
 			if (_isDisposed)
 			{
-				throw new ObjectDisposedException("LogSender");
+				throw new ObjectDisposedException(nameof(LogSender));
 			}
 			LogPackageContext logPackageContext = new LogPackageContext(package);
 			if (_lifecycle.CancellationToken.IsCancellationRequested)
@@ -223,7 +223,7 @@ namespace Evvovik.LoggingForwarderService
 				int loadedCount = 0;
 				foreach (LoadedPackage item in _storage.GetPackages().Take(_NUMBER_OF_PACKAGES_WHEN_LOADING_FROM_STORAGE))
 				{
-					if (!_packages.Any((LogPackageContext ctx) => StringComparer.OrdinalIgnoreCase.Equals(ctx.RelativeFilePath, item.RelativeFilePath)))
+					if (!_packages.Any(ctx => StringComparer.OrdinalIgnoreCase.Equals(ctx.RelativeFilePath, item.RelativeFilePath)))
 					{
 						_packages.Add(new LogPackageContext(item.LogPackage, item.RelativeFilePath));
 						loadedCount++;
@@ -275,17 +275,12 @@ namespace Evvovik.LoggingForwarderService
 			try
 			{
 				bool sendingStopped = IsSendingStopped();
-				httpStatusCode = (sendingStopped ? HttpStatusCode.SeeOther : Send(ctx, omitProgressTracking: false, token));
+				httpStatusCode = sendingStopped ? HttpStatusCode.SeeOther : Send(ctx, omitProgressTracking: false, token);
 				if (token.IsCancellationRequested)
 				{
-					switch (httpStatusCode)
+					if (httpStatusCode != HttpStatusCode.OK && httpStatusCode != HttpStatusCode.NotFound)
 					{
-					default:
 						PersistPackage(ctx);
-						break;
-					case HttpStatusCode.OK:
-					case HttpStatusCode.NotFound:
-						break;
 					}
 					return;
 				}
@@ -317,15 +312,10 @@ namespace Evvovik.LoggingForwarderService
 			}
 			catch
 			{
-				switch (httpStatusCode)
+				if (httpStatusCode != HttpStatusCode.OK && httpStatusCode != HttpStatusCode.NotFound)
 				{
-				case HttpStatusCode.OK:
-				case HttpStatusCode.NotFound:
-					break;
-				default:
 					_currentlyUploadingPackageContext = null;
 					PersistPackage(ctx);
-					break;
 				}
 				throw;
 			}
@@ -394,9 +384,7 @@ namespace Evvovik.LoggingForwarderService
 			{
 				_dummyCtxTask.Dispose();
 				_cancellationTokenSource?.Cancel();
-				foreach (LogPackageContext item in from p in _packages
-					where !p.IsPersisted
-					select p)
+				foreach (LogPackageContext item in _packages.Where(p => !p.IsPersisted))
 				{
 					PersistPackage(item);
 					item.Dispose();
